@@ -255,6 +255,10 @@ namespace TakeCareConnector
             }
             SetSystrayIcon(status);
             SetNotifyIconText(status, errorMessage);
+            if (status == ApplicationStatus.Busy && RegistrySettings.NotifyOnRequestReceived)
+            {
+                _notifyIcon.ShowBalloonTip(3000, _notifyIcon.Text, "A request was received", ToolTipIcon.Info);
+            }
         }
 
         private delegate void SetMenuItemVisibilityDelegate(ToolStripMenuItem menuItem, bool visible);

@@ -20,6 +20,7 @@ namespace TakeCareConnector
             try
             {
                 _serverThread = new Thread(Listen);
+                _serverThread.IsBackground = true;
                 _serverThread.Start();
             }
             catch (ThreadStateException)
