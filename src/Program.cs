@@ -33,7 +33,10 @@ namespace TakeCareConnector
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new ConnectorApplication());
+                using (var application = new ConnectorApplication())
+                {
+                    Application.Run(application);
+                }
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
@@ -12,16 +13,18 @@ namespace TakeCareConnector.Tests
     public class StopTests
     {
         [Fact]
-        public void Shutdown_on_the_pipe_ends_the_program_and_other_messages_do_not()
+        public void Shutdown_on_the_pipe_ends_the_running_program_and_other_messages_do_not()
         {
-            using (var app = new RunningApplication(("TestMode", 1)))
+            RunningApplication.ClearSettings();
+            using (var program = StartProgram(""))
             {
                 Send("ANOTHER-SECRET;shutdown;");
                 Send("PIPE-SECRET-PLACEHOLDER;restart;");
-                Assert.False(app.WaitForExit(1000));
+                Assert.False(program.WaitForExit(1000));
 
                 Assert.True(PipeClient.TrySend("shutdown"));
-                Assert.True(app.WaitForExit(5000));
+                Assert.True(program.WaitForExit(10000));
+                Assert.Equal(0, program.ExitCode);
             }
         }
 
@@ -42,18 +45,24 @@ namespace TakeCareConnector.Tests
         [Fact]
         public void Dontstart_returns_at_once()
         {
-            using (var process = Process.Start(new ProcessStartInfo("mono", $"\"{typeof(ConnectorApplication).Assembly.Location}\" --dontstart") { UseShellExecute = false }))
+            using (var program = StartProgram("--dontstart"))
             {
-                Assert.True(process.WaitForExit(10000));
-                Assert.Equal(0, process.ExitCode);
+                Assert.True(program.WaitForExit(10000));
+                Assert.Equal(0, program.ExitCode);
             }
+        }
+
+        private static Process StartProgram(string arguments)
+        {
+            var program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TakeCareConnector.exe");
+            return Process.Start(new ProcessStartInfo("mono", $"\"{program}\" {arguments}") { UseShellExecute = false });
         }
 
         private static void Send(string line)
         {
             using (var pipe = new NamedPipeClientStream(".", "takecareconnector", PipeDirection.Out))
             {
-                pipe.Connect(5000);
+                pipe.Connect(10000);
                 using (var writer = new StreamWriter(pipe))
                 {
                     writer.WriteLine(line);
