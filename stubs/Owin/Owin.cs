@@ -22,9 +22,9 @@ namespace Owin
 
     public static class AppBuilderUseExtensions
     {
-        public static IAppBuilder Use<T>(this IAppBuilder app, params object[] args)
+        public static IAppBuilder Use<T>(this IAppBuilder app)
         {
-            return app.Use(typeof(T), args);
+            return app.Use(typeof(T));
         }
     }
 
