@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -18,7 +19,7 @@ namespace TakeCareConnector
     public sealed class ApplicationUpdater : INotifyPropertyChanged, IDisposable
     {
         // ReSharper disable once InconsistentNaming
-        private const string DefaultUpdateUri = "http://download.welnolin.se/update/";
+        private const string DefaultUpdateUri = "https://download.welnolin.se/update/";
         private bool _disposed;
         private readonly HttpClient _httpClient;
         private bool _enabled;
@@ -121,6 +122,7 @@ namespace TakeCareConnector
                 {
                     Error("Failed to delete the downloaded file : '{0}' following failed signature verification: '{1}'", file.FullName, ex.Message);
                 }
+                Abort();
                 return;
             }
 
@@ -165,7 +167,8 @@ namespace TakeCareConnector
             var path = Path.Combine(directory, "setup.exe");
 
             var file = new FileInfo(path);
-            using (var fs = file.OpenWrite())
+            using (response)
+            using (var fs = file.Create())
             {
                 await response.CopyToAsync(fs);
                 await fs.FlushAsync();
@@ -186,6 +189,12 @@ namespace TakeCareConnector
                 catch (Exception ex)
                 {
                     Info("failed to retreive signature from '{0}': {1}", path, ex.Message);
+                    return false;
+                }
+
+                if (!IsFileSignatureValid(path))
+                {
+                    Warn("the signature of '{0}' does not match its content", path);
                     return false;
                 }
 
@@ -258,6 +267,67 @@ namespace TakeCareConnector
             });
 
             return ok;
+        }
+
+        /// <summary>
+        /// Verifies the Authenticode signature of the file against its content (WinVerifyTrust)
+        /// </summary>
+        private static bool IsFileSignatureValid(string path)
+        {
+            var fileInfo = new WinTrustFileInfo { FilePath = path };
+            var data = new WinTrustData { File = Marshal.AllocHGlobal(Marshal.SizeOf(fileInfo)) };
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, data.File, false);
+                try
+                {
+                    return WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, data) == 0;
+                }
+                finally
+                {
+                    Marshal.DestroyStructure(data.File, typeof(WinTrustFileInfo));
+                }
+            }
+            catch (Exception ex)
+            {
+                Info("failed to verify the signature of '{0}': {1}", path, ex.Message);
+                return false;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(data.File);
+            }
+        }
+
+        private static readonly Guid WinTrustActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, WinTrustData data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private sealed class WinTrustFileInfo
+        {
+            public int StructSize = Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string FilePath;
+            public IntPtr FileHandle;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private sealed class WinTrustData
+        {
+            public int StructSize = Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr PolicyCallbackData;
+            public IntPtr SipClientData;
+            public int UiChoice = 2; // WTD_UI_NONE
+            public int RevocationChecks; // WTD_REVOKE_NONE
+            public int UnionChoice = 1; // WTD_CHOICE_FILE
+            public IntPtr File;
+            public int StateAction; // WTD_STATEACTION_IGNORE
+            public IntPtr StateData;
+            public IntPtr UrlReference;
+            public int ProvFlags;
+            public int UiContext;
         }
 
         private async Task CompleteInstallation(FileInfo file)

@@ -58,6 +58,8 @@ namespace TakeCareConnector
             _contextMenu = new ContextMenuStrip();
             _contextMenu.Name = "contextMenu";
             _contextMenu.RenderMode = ToolStripRenderMode.Professional;
+            // create the handle now, so that InvokeRequired holds before the menu is first shown
+            var contextMenuHandle = _contextMenu.Handle;
 
             // set menu item size
             var menuItemSize = new Size(153, 26);
@@ -296,7 +298,10 @@ namespace TakeCareConnector
             {
                 _updateForm = new CheckUpdateForm(_updater);
                 _updateForm.FormClosed += _updateForm_FormClosed;
-                _updateForm?.ShowDialog();
+                using (_updateForm)
+                {
+                    _updateForm?.ShowDialog();
+                }
             }
         }
 
@@ -321,7 +326,10 @@ namespace TakeCareConnector
             {
                 _aboutForm = new AboutForm();
                 _aboutForm.FormClosed += _aboutForm_FormClosed;
-                _aboutForm?.ShowDialog();
+                using (_aboutForm)
+                {
+                    _aboutForm?.ShowDialog();
+                }
             }
         }
 
@@ -347,7 +355,10 @@ namespace TakeCareConnector
                 _settingsForm = new SettingsForm();
                 _settingsForm.FormClosed += _settingsForm_FormClosed;
                 _settingsForm.Saved += _settingsForm_Saved;
-                _settingsForm?.ShowDialog();
+                using (_settingsForm)
+                {
+                    _settingsForm?.ShowDialog();
+                }
             }
         }
 

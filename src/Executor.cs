@@ -95,7 +95,7 @@ namespace TakeCareConnector
                 {
                     if (!p.WaitForExit(3000))
                     {
-                        try { p.Kill();  } catch (Exception) { }
+                        try { p.Kill(); p.WaitForExit(); } catch (Exception) { }
                     }
 
                     p.Refresh();

@@ -19,7 +19,7 @@ namespace TakeCareConnector
                     PipeDirection.Out, PipeOptions.None,
                     TokenImpersonationLevel.None);
 
-                pipe.Connect();
+                pipe.Connect(5000);
                 using (var sw = new StreamWriter(pipe, Encoding.UTF8))
                 {
                     sw.WriteLine(SecretIdentity + ";" + message + ";");

@@ -17,6 +17,7 @@ namespace TakeCareConnector
         {
             if (_started)
                 return;
+            _started = true;
             try
             {
                 _serverThread = new Thread(Listen);
@@ -43,8 +44,6 @@ namespace TakeCareConnector
 
         private void Listen(object data)
         {
-            _started = true;
-
             while (_started)
             {
                 try
@@ -53,7 +52,7 @@ namespace TakeCareConnector
                 }
                 catch (System.Exception)
                 {
-                
+                    Thread.Sleep(1000);
                 }
 
             }

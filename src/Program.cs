@@ -16,9 +16,12 @@ namespace TakeCareConnector
         {
             using (var mutex = new Mutex(true, "TakeCareConnector"))
             {
-                if (!mutex.WaitOne(TimeSpan.FromMilliseconds(100)) && args.Contains("shutdown", StringComparer.InvariantCultureIgnoreCase))
+                if (!mutex.WaitOne(TimeSpan.FromMilliseconds(100)))
                 {
-                    PipeClient.TrySend("shutdown");
+                    if (args.Contains("shutdown", StringComparer.InvariantCultureIgnoreCase))
+                    {
+                        PipeClient.TrySend("shutdown");
+                    }
                     return;
                 }
 

@@ -156,8 +156,10 @@ namespace TakeCareConnector
 
         private static void DeleteValue(string subkeyName, string valueName)
         {
-            var key = Registry.CurrentUser.OpenSubKey(subkeyName, true);
-            key?.DeleteValue(valueName, false);
+            using (var key = Registry.CurrentUser.OpenSubKey(subkeyName, true))
+            {
+                key?.DeleteValue(valueName, false);
+            }
         }
 
         private static string GetRegisteredStartupPath()

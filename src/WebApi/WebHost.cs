@@ -56,7 +56,7 @@ namespace TakeCareConnector.WebApi
             catch (HttpListenerException listenerException)
             {
                 var msg1 = listenerException.Message;
-                var msg2 = ((System.ComponentModel.Win32Exception)(listenerException.InnerException)).NativeErrorCode;
+                var msg2 = listenerException.NativeErrorCode;
             }
             catch (Exception)
             {

@@ -53,7 +53,7 @@ namespace TakeCareConnector.Tests
                 }
                 _exited.Set();
             });
-            created.Wait();
+            Assert.True(created.Wait(10000), "The program did not start");
         }
 
         public ConnectorApplication App { get; private set; }

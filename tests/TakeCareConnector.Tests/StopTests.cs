@@ -29,6 +29,20 @@ namespace TakeCareConnector.Tests
         }
 
         [Fact]
+        public void Second_pipe_server_waits_without_spinning_while_the_pipe_is_taken()
+        {
+            using (new RunningApplication())
+            {
+                var second = new PipeServer();
+                second.Start();
+                var processorTime = Process.GetCurrentProcess().TotalProcessorTime;
+                Thread.Sleep(1000);
+                Assert.True(Process.GetCurrentProcess().TotalProcessorTime - processorTime < TimeSpan.FromMilliseconds(500));
+                second.Stop();
+            }
+        }
+
+        [Fact]
         public async Task Exit_in_the_tray_menu_ends_the_program_and_closes_the_web_host()
         {
             using (var app = new RunningApplication(("TestMode", 1)))

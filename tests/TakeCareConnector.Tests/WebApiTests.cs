@@ -74,6 +74,14 @@ namespace TakeCareConnector.Tests
         [Fact]
         public async Task Web_host_takes_the_next_port_when_one_is_taken_and_the_tray_says_when_none_is_free()
         {
+            using (var registered = new HttpListener { Prefixes = { "http://127.0.0.1:11137/" } })
+            {
+                registered.Start();
+                using (new RunningApplication(("TestMode", 1)))
+                {
+                    Assert.Equal("Hi there", await new HttpClient().GetStringAsync("http://127.0.0.1:22361/Hello"));
+                }
+            }
             var taken = new TcpListener(IPAddress.Loopback, 11137);
             taken.Start();
             try
