@@ -136,21 +136,21 @@ namespace TakeCareConnector
         {
             if (ssn == null)
                 return null;
-            var negativeList = TextHelper.OnlyNumbers(ssn);
-            if (negativeList.Length == 10)
+            var digits = TextHelper.OnlyNumbers(ssn);
+            if (digits.Length == 10)
             {
-                var cur = Convert.ToInt32(negativeList.Substring(0, 2));
-                var max = DateTime.Now.Year - 2000;
-                if (cur <= max)
+                var year = Convert.ToInt32(digits.Substring(0, 2));
+                var currentYear = DateTime.Now.Year - 2000;
+                if (year <= currentYear)
                 {
-                    negativeList = "20" + negativeList;
+                    digits = "20" + digits;
                 }
                 else
                 {
-                    negativeList = "19" + negativeList;
+                    digits = "19" + digits;
                 }
             }
-            return negativeList;
+            return digits;
         }
     }
 
