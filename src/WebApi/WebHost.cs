@@ -53,10 +53,8 @@ namespace TakeCareConnector.WebApi
                 _webAppDisposable = WebApp.Start<StartupWebApi>(options);
                 isListening = _webAppDisposable != null;
             }
-            catch (HttpListenerException listenerException)
+            catch (HttpListenerException)
             {
-                var msg1 = listenerException.Message;
-                var msg2 = listenerException.NativeErrorCode;
             }
             catch (Exception)
             {
