@@ -161,16 +161,16 @@ namespace TakeCareConnector
         {
             DownloadingPackage?.Invoke(this, EventArgs.Empty);
 
-            var response = await client.GetStreamAsync(packageUri);
+            var stream = await client.GetStreamAsync(packageUri);
             var currentDirectory = new DirectoryInfo(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath));
             var directory = currentDirectory.CreateSubdirectory("downloads").FullName;
             var path = Path.Combine(directory, "setup.exe");
 
             var file = new FileInfo(path);
-            using (response)
+            using (stream)
             using (var fs = file.Create())
             {
-                await response.CopyToAsync(fs);
+                await stream.CopyToAsync(fs);
                 await fs.FlushAsync();
             }
             return file;
@@ -178,7 +178,7 @@ namespace TakeCareConnector
 
         private async Task<bool> CheckSignatureAsync(FileInfo file)
         {
-            var ok = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var path = file.FullName;
                 X509Certificate cert;
@@ -265,8 +265,6 @@ namespace TakeCareConnector
                 }
                 return false;
             });
-
-            return ok;
         }
 
         /// <summary>

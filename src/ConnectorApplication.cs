@@ -421,8 +421,7 @@ namespace TakeCareConnector
         /// <param name="status">status</param>
         private void SetSystrayIcon(ApplicationStatus status)
         {
-            var icon = GetSystrayIcon(status);
-            _notifyIcon.Icon = icon;
+            _notifyIcon.Icon = GetSystrayIcon(status);
             _notifyIcon.BalloonTipIcon = ToolTipIcon.Info;
         }
 
@@ -467,7 +466,7 @@ namespace TakeCareConnector
                 return;
             }
             var distinct = pathList.Distinct().ToList();
-            if (distinct.Count > 0 && distinct.Count == 1)
+            if (distinct.Count == 1)
             {
                 RegistrySettings.ApplicationPath = new DirectoryInfo(distinct.First());
             }

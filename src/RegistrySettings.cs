@@ -164,8 +164,7 @@ namespace TakeCareConnector
 
         private static string GetRegisteredStartupPath()
         {
-            var path = Registry.GetValue(LegacyStartupKey, "TakeCareConnector", "") as string;
-            return path;
+            return Registry.GetValue(LegacyStartupKey, "TakeCareConnector", "") as string;
         }
 
         private static string GetCorrectStartupPath()

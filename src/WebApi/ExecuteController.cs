@@ -53,15 +53,13 @@ namespace TakeCareConnector.WebApi
             switch ((message.Action ?? "").ToLowerInvariant())
             {
                 case "openrecord":
-                    var patientId = message.PatientId;
-                    var result = await executor.OpenRecord(patientId);
+                    var result = await executor.OpenRecord(message.PatientId);
                     if (result.Success)
                     {
                         return Ok();
                     }
                     ConnectorApplication.Instance.SetSystrayStatusError();
-                    var exception = new Exception(result.ErrorMessage);
-                    return InternalServerError(exception);
+                    return InternalServerError(new Exception(result.ErrorMessage));
             }
             return BadRequestWrapper("unsupported action specified");
         }
